@@ -593,13 +593,6 @@ namespace Casino.Poker.Domain.Services
                 handWin.Hints = fullHouseHint;
                 return handWin;
             }
-            int[] oneFromRoyalFlushHint;
-            if ((oneFromRoyalFlushHint = OneFromRoyalFlush(cards)) != null)
-            {
-                handWin.HandType = HandType.OneFromRoyalFlush;
-                handWin.Hints = oneFromRoyalFlushHint;
-                return handWin;
-            }
             if (flushHint != null)
             {
                 handWin.HandType = HandType.Flush;
@@ -631,6 +624,13 @@ namespace Casino.Poker.Domain.Services
             {
                 handWin.HandType = HandType.HighPair;
                 handWin.Hints = highPairHint;
+                return handWin;
+            }
+            int[] oneFromRoyalFlushHint;
+            if ((oneFromRoyalFlushHint = OneFromRoyalFlush(cards)) != null)
+            {
+                handWin.HandType = HandType.OneFromRoyalFlush;
+                handWin.Hints = oneFromRoyalFlushHint;
                 return handWin;
             }
             int[] straight4Hint = Straight4(sortedByRank);

@@ -720,14 +720,6 @@ namespace Casino.Poker.Domain.Services
                 return handWin;
             }
 
-            int[] oneFromRoyalFlush = null;
-            if ((oneFromRoyalFlush = OneFromRoyalFlush(cards)) != null)
-            {
-                handWin.HandType = HandType.OneFromRoyalFlush;
-                handWin.Hints = oneFromRoyalFlush;
-                return handWin;
-            }
-
             if (flush != null)
             {
                 handWin.HandType = HandType.Flush;
@@ -763,6 +755,14 @@ namespace Casino.Poker.Domain.Services
             {
                 handWin.HandType = HandType.HighPair;
                 handWin.Hints = highPairHand;
+                return handWin;
+            }
+
+            int[] oneFromRoyalFlush = null;
+            if ((oneFromRoyalFlush = OneFromRoyalFlush(cards)) != null)
+            {
+                handWin.HandType = HandType.OneFromRoyalFlush;
+                handWin.Hints = oneFromRoyalFlush;
                 return handWin;
             }
 

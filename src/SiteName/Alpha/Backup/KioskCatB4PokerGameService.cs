@@ -661,14 +661,6 @@ namespace Casino.Poker.Domain.Services
 				}
 				
 
-			int[] removeHint;
-			if((removeHint = this.OneFromRoyalFlush(cards)) != null)
-				{
-				handWin.HandType = HandType.OneFromRoyalFlush;
-				handWin.Hints = removeHint;
-				return handWin;
-				}
-
 			if(flush != null)
 				{
 				handWin.HandType = HandType.Flush;
@@ -707,6 +699,14 @@ namespace Casino.Poker.Domain.Services
 				return handWin;
 				}
 			
+
+			int[] removeHint;
+			if((removeHint = this.OneFromRoyalFlush(cards)) != null)
+				{
+				handWin.HandType = HandType.OneFromRoyalFlush;
+				handWin.Hints = removeHint;
+				return handWin;
+				}
 
 			int[] hint4 = this.Straight4(sortedByRank);
 			int[] flush4 = this.Flush4(sortedBySuit);

@@ -689,14 +689,6 @@ namespace Casino.Poker.Domain.Services
                 return handWin;
             }
 
-            var oneFromRoyalFlush = this.OneFromRoyalFlush(cards);
-            if (oneFromRoyalFlush != null)
-            {
-                handWin.HandType = HandType.OneFromRoyalFlush;
-                handWin.Hints = oneFromRoyalFlush;
-                return handWin;
-            }
-
             if (flush != null)
             {
                 handWin.HandType = HandType.Flush;
@@ -732,6 +724,14 @@ namespace Casino.Poker.Domain.Services
             {
                 handWin.HandType = HandType.HighPair;
                 handWin.Hints = highPair;
+                return handWin;
+            }
+
+            var oneFromRoyalFlush = this.OneFromRoyalFlush(cards);
+            if (oneFromRoyalFlush != null)
+            {
+                handWin.HandType = HandType.OneFromRoyalFlush;
+                handWin.Hints = oneFromRoyalFlush;
                 return handWin;
             }
 
