@@ -9,7 +9,7 @@ using Casino.Domain.Helpers;
 
 namespace Casino.Poker.Domain.Services
 {
-    public class VVJorBService
+    public class VVJorBService : IPokerGameService
     {
         private ICasinoGameDal _casinoGameDal;
         private ICasinoGameConfiguration _casinoGameConfiguration;

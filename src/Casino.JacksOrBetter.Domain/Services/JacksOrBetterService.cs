@@ -8,7 +8,7 @@ using Casino.Domain.Helpers;
 
 namespace Casino.Poker.Domain.Services
 {
-    public class JacksOrBetterService
+    public class JacksOrBetterService : IPokerGameService
     {
         ICustomerRepository _customerRepository;
         IPlayRepository _playRepository;
@@ -514,7 +514,7 @@ namespace Casino.Poker.Domain.Services
         {
             PrintCards(cards);
             HandWin handWin = GetHandWin(cards);
-            if (handWin != null && handWin.HandType != HandType.Nothing)
+            if (handWin != null && handWin.HandType != HandType.None)
             {
                 PrintHint(handWin.HandType.ToString(), handWin.Hints);
                 decimal win = 0.0M;

@@ -8,7 +8,6 @@ using System.Security.Cryptography;
 using Casino.Domain.Entities;
 using Casino.Domain.Objects;
 using Casino.Domain.Helpers;
-using Casino.Domain.Communications;
 using Casino.Poker.Domain.Objects;
 using Casino.Game.Dal;
 

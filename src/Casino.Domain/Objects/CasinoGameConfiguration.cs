@@ -1,0 +1,7 @@
+namespace Casino.Domain.Objects
+{
+    public class CasinoGameConfiguration : ICasinoGameConfiguration
+    {
+        public decimal Rtp { get; set; }
+    }
+}

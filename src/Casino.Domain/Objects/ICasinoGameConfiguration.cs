@@ -1,0 +1,7 @@
+namespace Casino.Domain.Objects
+{
+    public interface ICasinoGameConfiguration
+    {
+        decimal Rtp { get; set; }
+    }
+}
