@@ -32,13 +32,23 @@ namespace Casino.Tests
             return store;
         }
 
-        public static GameMessage Send(IPokerGameService service, string action, GameState gameState = null, string custNo = "anon")
+        /// <summary>A GameRequest whose Payload is a GameMessage, both as XML, as the callers send it.</summary>
+        public static string Request(string action, GameState gameState = null, string custNo = "anon")
         {
             var message = new GameMessage { Customer = new Customer { CustNo = custNo }, GameState = gameState };
-            var request = new GameRequest { Action = action, Payload = XmlHelper.SerializeObject(message) };
-            var response = XmlHelper.DeserializeObject<GameResponse>(service.ProcessRequest(App, XmlHelper.SerializeObject(request)));
-            Assert.Equal(action, response.Action);
-            return XmlHelper.DeserializeObject<GameMessage>(response.Payload);
+            return XmlHelper.SerializeObject(new GameRequest { Action = action, Payload = XmlHelper.SerializeObject(message) });
+        }
+
+        public static GameMessage Answer(string action, string response)
+        {
+            var gameResponse = XmlHelper.DeserializeObject<GameResponse>(response);
+            Assert.Equal(action, gameResponse.Action);
+            return XmlHelper.DeserializeObject<GameMessage>(gameResponse.Payload);
+        }
+
+        private static GameMessage Send(IPokerGameService service, string action, GameState gameState = null, string custNo = "anon", string app = App)
+        {
+            return Answer(action, service.ProcessRequest(app, Request(action, gameState, custNo)));
         }
 
         public static GameState Client(long playId, string action, decimal stake = 0, int startCode = -1, int[] holds = null)
@@ -160,7 +170,7 @@ namespace Casino.Tests
             {
                 Send(service, "play", Client(0, "SpinReels", 1.0M));
             }
-            service.ProcessRequest("OtherApp", XmlHelper.SerializeObject(new GameRequest { Action = "play", Payload = XmlHelper.SerializeObject(new GameMessage { Customer = new Customer { CustNo = "anon" }, GameState = Client(0, "SpinReels", 1.0M) }) }));
+            Send(service, "play", Client(0, "SpinReels", 1.0M), app: "OtherApp");
 
             store.DeleteOldPlays("anon", App, 2);
 

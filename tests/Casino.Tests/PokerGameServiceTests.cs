@@ -3,6 +3,7 @@ namespace Casino.Tests
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using Casino.Game.Dal;
     using Casino.Poker.Domain;
     using Casino.Poker.Domain.Objects;
     using Casino.Poker.Domain.Services;
@@ -13,15 +14,15 @@ namespace Casino.Tests
     /// </summary>
     public class PokerGameServiceTests
     {
-        public static IPokerGameService Service(string name)
+        public static IPokerGameService Service(string name, CasinoGameDal store = null)
         {
             switch (name)
             {
-                case "C": return new KioskCatCPokerGameService(null);
-                case "B3": return new KioskCatB3PokerGameService(null);
-                case "B4": return new KioskCatB4PokerGameService(null);
-                case "VV": return new VVJorBService(null);
-                default: return new JacksOrBetterService(null, null, null);
+                case "C": return new KioskCatCPokerGameService(store);
+                case "B3": return new KioskCatB3PokerGameService(store);
+                case "B4": return new KioskCatB4PokerGameService(store);
+                case "VV": return new VVJorBService(store);
+                default: return new JacksOrBetterService(store, store, store);
             }
         }
 

@@ -12,6 +12,7 @@ namespace Casino.JacksOrBetter.Kiosk
     using AxShockwaveFlashObjects;
 
     using Casino.Domain.Objects;
+    using Casino.Game.Dal;
     using Casino.Poker.Domain;
     using Casino.Poker.Domain.Objects;
     using Casino.Poker.Domain.Services;
@@ -376,7 +377,7 @@ namespace Casino.JacksOrBetter.Kiosk
                     break;
             }
 
-            _apiController = new ApiController(_gameService);
+            _apiController = new ApiController(_gameService, _AppID);
             _httpServer = new MyHttpServer(8080);
             _httpServer.HttpStatsRequestReceived += _httpServer_HttpStatsRequestReceived;
 
@@ -664,7 +665,9 @@ namespace Casino.JacksOrBetter.Kiosk
 
         private void FormMain_FormClosing(object sender, FormClosingEventArgs e)
         {
-            ExitMe();
+            // ExitMe's Application.Exit closes the form again; Mono raises FormClosing for it anew
+            if (e.CloseReason != CloseReason.ApplicationExitCall)
+                ExitMe();
         }
 
         private void buttonGetFrame_Click(object sender, EventArgs e)
