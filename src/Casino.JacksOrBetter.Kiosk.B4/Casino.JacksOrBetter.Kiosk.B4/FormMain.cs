@@ -103,7 +103,23 @@ namespace Casino.JacksOrBetter.Kiosk
 
         private string _httpServer_HttpStatsRequestReceived(object sender, string data)
         {
-            return _apiController.AppRequest(data);
+            return HandleGameRequest(data);
+        }
+
+        // The kiosk's player anon plays with the shell's credit
+        private string HandleGameRequest(string data)
+        {
+            lock (_gameService)
+            {
+                var customer = _casinoGameDal.GetCustomer("anon");
+                customer.Balance = PenceToDecimal(_FsaInterface.Credit);
+                _casinoGameDal.UpdateCustomer(customer);
+
+                string response = _apiController.AppRequest(data);
+
+                _FsaInterface.Credit = (int)(_casinoGameDal.GetCustomer("anon").Balance * 100);
+                return response;
+            }
         }
 
         private string StringOption(string setting, string def)
@@ -471,6 +487,9 @@ namespace Casino.JacksOrBetter.Kiosk
                 {
                     if (flash_call.Args.Count >= 1)
                     {
+                        ArrayList args = new ArrayList();
+                        args.Add(HandleGameRequest((string)flash_call.Args[0]));
+                        flashCall("gameResponse", args);
                     }
                 }
                 else if (flash_call.CommandName == "OfferButtons")
@@ -753,7 +772,7 @@ namespace Casino.JacksOrBetter.Kiosk
                     batch--;
 
                     newGameState.PlayState = new PlayState();
-                    lastGameState.PlayState.Action = "BallDrop";
+                    lastGameState.PlayState.Action = "SpinReels";
 
                     int d = sigmundFreud.Next(3);
 
@@ -775,10 +794,22 @@ namespace Casino.JacksOrBetter.Kiosk
 
                     lastGameState.PlayState.StartCode = startCode;
 
-                    _gameService.DoPlay(ref newGameState, ref lastGameState);
+                    _gameService.DoPlay(ref lastGameState, ref newGameState);
 
-                    iterationStaked += newGameState.PlayState.Staked;
-                    iterationWon += newGameState.PlayState.Won;
+                    // Draw, holding the cards that the deal hints
+                    lastGameState.PlayState.Action = "DrawCards";
+                    lastGameState.PlayState.BaseGame = new BaseGameModel() { Hand = new Hand() { Holds = new int[5] } };
+                    HandWin handWin = newGameState.PlayState.BaseGame.Hand.HandWin;
+                    if (handWin != null)
+                    {
+                        foreach (int reel in handWin.Hints)
+                            lastGameState.PlayState.BaseGame.Hand.Holds[reel] = 1;
+                    }
+
+                    _gameService.DoPlay(ref lastGameState, ref newGameState);
+
+                    iterationStaked += newGameState.PlayState.TotalStaked;
+                    iterationWon += newGameState.PlayState.TotalWon;
 
                     CompState state = newGameState.CompState;
                     int i = 0;
@@ -896,6 +927,7 @@ namespace Casino.JacksOrBetter.Kiosk
 
         private void buttonAddCredit_Click(object sender, EventArgs e)
         {
+            _FsaInterface.Credit += 100;
         }
     }
 }
