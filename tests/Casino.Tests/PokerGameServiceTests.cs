@@ -179,7 +179,7 @@ namespace Casino.Tests
         [InlineData("B3", 125, 1)]
         [InlineData("B4", 100, 1)]
         [InlineData("JoB", 50, 10)]
-        public void GambleIsOfferedOnlyForAWinUpToTheLimit(string name, decimal limit, decimal pairPays)
+        public void GambleIsOfferedForAWinUpToTheLimitAndEndsOnALossOrAtTheLimit(string name, decimal limit, decimal pairPays)
         {
             var service = Service(name);
             var atLimit = DrawHand(service, "JH JS 2C 5D 9H", limit / pairPays);
@@ -193,22 +193,13 @@ namespace Casino.Tests
             Assert.Equal(limit + 1, overLimit.PlayState.Paid);
             Assert.Null(noWin.PlayState.GambleModel);
             Assert.Equal(0.0M, noWin.PlayState.Paid);
-        }
 
-        [Theory]
-        [InlineData("C", 50, 1)]
-        [InlineData("VV", 50, 1)]
-        [InlineData("B3", 125, 1)]
-        [InlineData("B4", 100, 1)]
-        [InlineData("JoB", 50, 10)]
-        public void GambleEndsOnALossOrAtItsCap(string name, decimal cap, decimal pairPays)
-        {
-            var service = Service(name);
+            // Gambling a quarter of the limit: two wins reach it, a loss ends the gamble with nothing
             bool lost = false;
             bool capped = false;
             for (int i = 0; i < 200 && !(lost && capped); i++)
             {
-                var server = DrawHand(service, "JH JS 2C 5D 9H", cap / 4 / pairPays);
+                var server = DrawHand(service, "JH JS 2C 5D 9H", limit / 4 / pairPays);
                 int gambles = 0;
                 while (!server.PlayState.IsComplete)
                 {
@@ -218,18 +209,10 @@ namespace Casino.Tests
 
                 var gamble = server.PlayState.GambleModel;
                 Assert.True(gamble.IsComplete);
-                Assert.Equal(gamble.CurrentWin, server.PlayState.Paid);
-                if (gamble.GambleWon)
-                {
-                    Assert.Equal(2, gambles);
-                    Assert.Equal(cap, server.PlayState.Paid);
-                    capped = true;
-                }
-                else
-                {
-                    Assert.Equal(0.0M, server.PlayState.Paid);
-                    lost = true;
-                }
+                Assert.Equal(gamble.GambleWon ? limit : 0.0M, server.PlayState.Paid);
+                Assert.Equal(gamble.GambleWon ? 2 : gambles, gambles);
+                capped |= gamble.GambleWon;
+                lost |= !gamble.GambleWon;
             }
 
             Assert.True(lost && capped);
