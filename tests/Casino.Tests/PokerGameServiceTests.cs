@@ -3,6 +3,7 @@ namespace Casino.Tests
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Threading.Tasks;
     using Casino.Game.Dal;
     using Casino.Poker.Domain;
     using Casino.Poker.Domain.Objects;
@@ -171,6 +172,21 @@ namespace Casino.Tests
             Assert.Equal(maxWin, server.PlayState.Paid);
             Assert.True(server.PlayState.IsComplete);
             Assert.Null(server.PlayState.GambleModel);
+        }
+
+        [Fact]
+        public async Task ACategoryCDealIsAnsweredOnceThePlayerIsFiftyUp()
+        {
+            var service = Service("C");
+            var royal = DrawHand(service, "TH JH QH KH AH", 1.0M);
+            var next = NewServerState();
+            next.CompState = royal.CompState;
+
+            var deal = Task.Run(() => Play(service, next, Request("SpinReels", 1.0M)));
+
+            Assert.True(royal.CompState.BaseComp >= 50.0M);
+            Assert.Same(deal, await Task.WhenAny(deal, Task.Delay(TimeSpan.FromSeconds(10))));
+            Assert.Equal(5, (await deal).PlayState.BaseGame.Hand.Cards.Length);
         }
 
         [Theory]

@@ -445,7 +445,7 @@ namespace Casino.Poker.Domain.Services
                 }
                 else if (serverGameState.CompState.BaseComp >= 50.0M) // Client Wins
                 {
-                    continue; // Reject
+                    break; // Accept
                 }
                 else
                 {
