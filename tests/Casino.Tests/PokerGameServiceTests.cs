@@ -81,12 +81,7 @@ namespace Casino.Tests
         {
             var service = Service("C");
             var server = Play(service, NewServerState(), Request("SpinReels", 1.0M, startCode: 3));
-            var dealt = server.PlayState.BaseGame.Hand;
-            var holds = new int[5];
-            foreach (int reel in dealt.HandWin.Hints)
-            {
-                holds[reel] = 1;
-            }
+            var holds = CasinoGameDalTests.HintedHolds(server);
 
             server = Play(service, server, Request("DrawCards", holds: holds));
 
