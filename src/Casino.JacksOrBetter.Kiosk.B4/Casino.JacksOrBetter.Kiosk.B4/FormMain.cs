@@ -322,7 +322,10 @@ namespace Casino.JacksOrBetter.Kiosk
         {
             if (process != null)
             {
-                process.Kill();
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                }
                 process = null;
             }
         }
