@@ -151,6 +151,14 @@ namespace Casino.Tests
             }
 
             Assert.Equal(0.0M, DrawHand(service, "TH TS 2C 5D 9H", 0.1M).PlayState.Won);
+
+            // The ace also plays low
+            var aceLowFlush = DrawHand(service, "AH 2H 3H 4H 5H", 0.1M);
+            var aceLow = DrawHand(service, "5C 4H 3H 2H AH", 0.1M);
+            Assert.Equal(HandType.StraightFlush, aceLowFlush.PlayState.BaseGame.Hand.HandWin.HandType);
+            Assert.Equal(expected[1], aceLowFlush.PlayState.Won);
+            Assert.Equal(HandType.Straight, aceLow.PlayState.BaseGame.Hand.HandWin.HandType);
+            Assert.Equal(expected[5], aceLow.PlayState.Won);
         }
 
         [Theory]

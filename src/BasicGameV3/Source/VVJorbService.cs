@@ -737,6 +737,9 @@ namespace Casino.Poker.Domain.Services
                 }
                 if (count == 5) return holds;
             }
+            // ace low: 2 3 4 5 A
+            if (hand[0].Rank == 2 && hand[1].Rank == 3 && hand[2].Rank == 4 && hand[3].Rank == 5 && hand[4].Rank == 14)
+                return new int[] { hand[3].Reel, hand[2].Reel, hand[1].Reel, hand[0].Reel, hand[4].Reel };
             return null;
         }
 
