@@ -290,7 +290,12 @@ namespace Casino.Poker.Domain.Services
                         serverGameState.PlayState.GambleModel = model;
                     }
                     else
+                    {
                         gambleComplete = true;
+                        // a deal goes on to the draw, a draw without a gamble ends the play
+                        if (serverGameState.PlayState.Action == "DrawCards")
+                            serverGameState.PlayState.IsComplete = true;
+                    }
                 }
             }
             //
