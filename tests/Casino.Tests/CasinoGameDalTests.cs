@@ -132,6 +132,7 @@ namespace Casino.Tests
             Assert.Equal("Unknown action", error(() => Send(service, "spin")));
             Assert.Equal("Invalid Action DrawCards", error(() => Send(service, "play", Client(0, "DrawCards"))));
             Assert.Equal("Not enough funds", error(() => Send(service, "play", Client(0, "SpinReels", 1.0M))));
+            Assert.Equal("Invalid Stake -1", error(() => Send(service, "play", Client(0, "SpinReels", -1M))));
             Assert.Equal(0, Send(service, "ini").GameState.PlayState.PlayId);
 
             store.UpdateCustomer(new Customer { CustNo = "anon", Balance = 1.0M });

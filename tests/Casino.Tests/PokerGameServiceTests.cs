@@ -237,10 +237,15 @@ namespace Casino.Tests
             Assert.True(lost && capped);
         }
 
-        [Fact]
-        public void ActionsOutOfTurnAreRefused()
+        [Theory]
+        [InlineData("C")]
+        [InlineData("VV")]
+        [InlineData("B3")]
+        [InlineData("B4")]
+        [InlineData("JoB")]
+        public void ActionsOutOfTurnAndDealsWithoutAStakeAreRefused(string name)
         {
-            var service = Service("C");
+            var service = Service(name);
             var complete = DrawHand(service, "TH TS 2C 5D 9H", 1.0M);
             var noGamble = NewServerState();
             var gambleOver = DrawHand(service, "JH JS 2C 5D 9H", 1.0M);
@@ -251,6 +256,8 @@ namespace Casino.Tests
             Assert.Equal("No gamble model found", Assert.Throws<ApplicationException>(() => Play(service, noGamble, Request("GambleRed"))).Message);
             Assert.Equal("Gamble is already complete", Assert.Throws<ApplicationException>(() => Play(service, gambleOver, Request("Collect"))).Message);
             Assert.Equal("Gamble is already complete", Assert.Throws<ApplicationException>(() => Play(service, gambleOver, Request("GambleBlack"))).Message);
+            Assert.Equal("Invalid Stake -1", Assert.Throws<ApplicationException>(() => Play(service, NewServerState(), Request("SpinReels", -1M))).Message);
+            Assert.Equal("Invalid Stake 0", Assert.Throws<ApplicationException>(() => Play(service, NewServerState(), Request("SpinReels"))).Message);
         }
     }
 }

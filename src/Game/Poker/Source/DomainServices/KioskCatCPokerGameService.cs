@@ -402,6 +402,11 @@ namespace Casino.Poker.Domain.Services
 
         private void DoStart(ref GameState clientGameState, ref GameState serverGameState)
         {
+            if (clientGameState.PlayState.Stake <= 0.0M)
+            {
+                throw new ApplicationException(string.Format("Invalid Stake {0}", clientGameState.PlayState.Stake));
+            }
+
             serverGameState.PlayState.Action = "SpinReels";
             serverGameState.PlayState.Stake = clientGameState.PlayState.Stake;
             serverGameState.PlayState.Staked = clientGameState.PlayState.Stake;
