@@ -10,10 +10,14 @@ namespace Casino.JacksOrBetter.Kiosk
 
     /// <summary>
     /// Serves HTTP on a port: the body of each request goes to HttpStatsRequestReceived, and what it
-    /// returns is the answer; an exception from it is answered with status 500 and its message.
+    /// returns is the answer; an exception from it is answered with status 500 and its message. A request
+    /// whose Content-Length is not a number from 0 to MaxLength is answered with status 400.
     /// </summary>
     public class MyHttpServer
     {
+        // The longest body taken: a game request is a few kilobytes
+        private const int MaxLength = 1024 * 1024;
+
         private readonly object _lock = new object();
         private readonly TcpListener _listener;
         private bool _ended;
@@ -93,12 +97,18 @@ namespace Casino.JacksOrBetter.Kiosk
             {
                 if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
                 {
-                    length = int.Parse(line.Substring("Content-Length:".Length).Trim());
+                    length = int.TryParse(line.Substring("Content-Length:".Length).Trim(), out length) ? length : -1;
                 }
                 else if (line.StartsWith("Expect: 100-continue", StringComparison.OrdinalIgnoreCase))
                 {
                     Write(stream, "HTTP/1.1 100 Continue\r\n\r\n");
                 }
+            }
+
+            if (length < 0 || length > MaxLength)
+            {
+                Write(stream, "HTTP/1.1 400 Bad Request\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                return;
             }
 
             var body = new byte[length];
