@@ -16,6 +16,8 @@ namespace Casino.Game.Dal
 
         void EndPlay(Play play);
 
+        void InsertPact(Pact pact);
+
         void DeleteOldPlays(string custNo, string appNo, int keep);
     }
 }

@@ -218,6 +218,7 @@ namespace Casino.Poker.Domain.Services
                 pact.Vtw = lastGameState.PlayState.Won;
                 pact.Data = XmlHelper.SerializeObject<GameState>(lastGameState);
 
+                _casinoGameDal.InsertPact(pact);
                 thisPlay.PactId = pact.PactId;
                 thisPlay.GameState = pact.Data;
                 _casinoGameDal.UpdatePlay(thisPlay);

@@ -223,6 +223,7 @@ namespace Casino.Poker.Domain.Services
                 nextPact.Vtw = returnGameState.PlayState.Won;
                 nextPact.Data = XmlHelper.SerializeObject<GameState>(returnGameState);
 
+                _casinoGameDal.InsertPact(nextPact);
                 lastPlay.PactId = nextPact.PactId;
                 lastPlay.GameState = nextPact.Data;
 

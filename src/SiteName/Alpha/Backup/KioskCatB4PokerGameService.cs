@@ -203,6 +203,7 @@ namespace Casino.Poker.Domain.Services
 				pact.Vtp = inGameState.PlayState.Staked;
 				pact.Vtw = inGameState.PlayState.Won;
 				pact.Data = Casino.Domain.Helpers.XmlHelper.SerializeObject<GameState>(inGameState);
+				_casinoGameDal.InsertPact(pact);
 				p.PactId = pact.PactId;
 
 				p.GameState = pact.Data;

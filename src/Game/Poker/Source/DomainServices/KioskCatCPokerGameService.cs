@@ -231,6 +231,7 @@ namespace Casino.Poker.Domain.Services
                 pact.Vtw = serverGameState.PlayState.Won;
                 pact.Data = XmlHelper.SerializeObject(serverGameState);
 
+                _casinoGameDal.InsertPact(pact);
                 play.PactId = pact.PactId;
                 play.GameState = pact.Data;
 
