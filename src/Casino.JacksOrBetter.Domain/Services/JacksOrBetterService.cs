@@ -482,7 +482,7 @@ namespace Casino.Poker.Domain.Services
                     else
                         suit = 4;
                 }
-                draw = new Draw(_rnd.Next(2, 14), suit);
+                draw = new Draw(_rnd.Next(2, 15), suit);
             }
             else
             {
@@ -505,7 +505,7 @@ namespace Casino.Poker.Domain.Services
                     else
                         suit = 3;
                 }
-                draw = new Draw(_rnd.Next(2, 14), suit);
+                draw = new Draw(_rnd.Next(2, 15), suit);
             }
             //
             serverGameState.GambleDraws.Add(draw);

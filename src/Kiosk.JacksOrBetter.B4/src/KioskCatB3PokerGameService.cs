@@ -600,7 +600,7 @@ namespace Casino.Poker.Domain.Services
                     suit = NextRandom(0, 100) < 50 ? 2 : 4;
                 }
 
-                draw = new Draw(NextRandom(2, 14), suit);
+                draw = new Draw(NextRandom(2, 15), suit);
             }
             else
             {
@@ -617,7 +617,7 @@ namespace Casino.Poker.Domain.Services
                 {
                     suit = NextRandom(0, 100) < 50 ? 1 : 3;
                 }
-                draw = new Draw(NextRandom(2, 14), suit);
+                draw = new Draw(NextRandom(2, 15), suit);
             }
 
             // Add draw to history

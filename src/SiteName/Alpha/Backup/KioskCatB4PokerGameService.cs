@@ -545,7 +545,7 @@ namespace Casino.Poker.Domain.Services
 					{
 					suit = (this.NextRandom(0, 100) < 50 ? 2 : 4) ;
 					}
-				outDraw = new Draw(this.NextRandom(2, 14), suit);
+				outDraw = new Draw(this.NextRandom(2, 15), suit);
 				}
 			else //Lose
 				{
@@ -561,7 +561,7 @@ namespace Casino.Poker.Domain.Services
 					{
 					suit = (this.NextRandom(0, 100) < 50 ? 1 : 3) ;
 					}
-				outDraw = new Draw(this.NextRandom(2, 14), suit);
+				outDraw = new Draw(this.NextRandom(2, 15), suit);
 				}
 
 			serverGameState.GambleDraws.Add(outDraw);

@@ -567,7 +567,7 @@ namespace Casino.Poker.Domain.Services
                     suit = this.NextRandom(0, 100) < 50 ? 2 : 4;
                 }
 
-                draw = new Draw(this.NextRandom(2, 14), suit);
+                draw = new Draw(this.NextRandom(2, 15), suit);
             }
             else
             {
@@ -585,7 +585,7 @@ namespace Casino.Poker.Domain.Services
                     suit = this.NextRandom(0, 100) < 50 ? 1 : 3;
                 }
 
-                draw = new Draw(this.NextRandom(2, 14), suit);
+                draw = new Draw(this.NextRandom(2, 15), suit);
             }
 
             serverGameState.GambleDraws.Add(draw);
