@@ -9,13 +9,12 @@ namespace Casino.Poker.Domain.Objects
     {
         private int[,] _deck;
         [NonSerialized]
-        private RandomNumberGenerator _rnd;
+        private static readonly RandomNumberGenerator _rnd = RandomNumberGenerator.Create();
 
         public List<Draw> Draws { get; set; }
 
         public void Shuffle(Int64 playId)
 		{
-			_rnd    = RandomNumberGenerator.Create();
             _deck   = new int[16, 5];
 
             if (this.Draws == null)
