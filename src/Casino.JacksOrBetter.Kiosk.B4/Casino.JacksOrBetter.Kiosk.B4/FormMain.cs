@@ -117,7 +117,8 @@ namespace Casino.JacksOrBetter.Kiosk
 
                 string response = _apiController.AppRequest(data);
 
-                _FsaInterface.Credit = (int)(_casinoGameDal.GetCustomer("anon").Balance * 100);
+                // Moved by the play alone: credit added meanwhile stays
+                _FsaInterface.Credit += (int)(_casinoGameDal.GetCustomer("anon").Balance * 100) - (int)(customer.Balance * 100);
                 return response;
             }
         }
@@ -930,7 +931,10 @@ namespace Casino.JacksOrBetter.Kiosk
 
         private void buttonAddCredit_Click(object sender, EventArgs e)
         {
-            _FsaInterface.Credit += 100;
+            lock (_gameService)
+            {
+                _FsaInterface.Credit += 100;
+            }
         }
     }
 }
