@@ -8,7 +8,6 @@ namespace Casino.Poker.Domain.Objects
     public class Deck
     {
         private int[,] _deck;
-        [NonSerialized]
         private static readonly RandomNumberGenerator _rnd = RandomNumberGenerator.Create();
 
         public List<Draw> Draws { get; set; }
