@@ -124,7 +124,7 @@ namespace Casino.Poker.Domain.Services
                             clientGameState.PlayState.PlayId));
                     // check for matching cust
                     if (serverLastPlay.CustNo != _customer.CustNo)
-                        throw new ApplicationException(String.Format("Mismatching CustNo"));
+                        throw new ApplicationException("Mismatching CustNo");
                     // check if play is over
                     if (serverLastPlay.IsComplete == true)
                         throw new ApplicationException(String.Format("Play {0} is already over",
@@ -990,9 +990,9 @@ namespace Casino.Poker.Domain.Services
                     }
                 }
                 if (marked)
-                    Console.Write(String.Format("{0}{1}{2}", "^", "^", "  "));
+                    Console.Write("^^  ");
                 else
-                    Console.Write(String.Format("{0}{1}{2}", " ", " ", "  "));
+                    Console.Write("    ");
             }
             Console.WriteLine(" " + msg);
         }

@@ -149,7 +149,7 @@ namespace Casino.Poker.Domain.Services
 
                     if (lastPlay.CustNo != _customer.CustNo)
                     {
-                        throw new ApplicationException(String.Format("Mismatching CustNo"));
+                        throw new ApplicationException("Mismatching CustNo");
                     }
 
                     if (lastPlay.IsComplete)
@@ -1244,11 +1244,11 @@ namespace Casino.Poker.Domain.Services
 
                 if (found)
                 {
-                    Console.Write(String.Format("^^  "));
+                    Console.Write("^^  ");
                 }
                 else
                 {
-                    Console.Write(String.Format("    "));
+                    Console.Write("    ");
                 }
             }
             Console.WriteLine(" " + msg);

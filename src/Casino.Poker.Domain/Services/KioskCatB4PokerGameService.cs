@@ -137,7 +137,7 @@ namespace Casino.Poker.Domain.Services
 						}
 					if(p.CustNo != _customer.CustNo)
 						{
-						throw new System.ApplicationException(string.Format("Mismatching CustNo"));
+						throw new System.ApplicationException("Mismatching CustNo");
 						}
 					if(p.IsComplete != false)
 						{
@@ -1172,7 +1172,7 @@ namespace Casino.Poker.Domain.Services
 						break;
 						}
 					}
-				if(isInHint == true) {Console.Write(string.Format("^^  ")); } else { Console.Write(string.Format("    "));}
+				if(isInHint == true) {Console.Write("^^  "); } else { Console.Write("    ");}
 				}
 			Console.WriteLine(" " + msg);
 			}

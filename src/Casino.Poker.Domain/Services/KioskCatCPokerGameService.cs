@@ -157,7 +157,7 @@ namespace Casino.Poker.Domain.Services
                     }
                     if (play.CustNo != _customer.CustNo)
                     {
-                        throw new ApplicationException(string.Format("Mismatching CustNo"));
+                        throw new ApplicationException("Mismatching CustNo");
                     }
                     if (play.IsComplete)
                     {
@@ -1147,11 +1147,11 @@ namespace Casino.Poker.Domain.Services
                 }
                 if (found)
                 {
-                    Console.Write(string.Format("^^  "));
+                    Console.Write("^^  ");
                 }
                 else
                 {
-                    Console.Write(string.Format("    "));
+                    Console.Write("    ");
                 }
             }
             Console.WriteLine(" " + msg);

@@ -141,7 +141,7 @@ namespace Casino.Poker.Domain.Services
 
                     if (thisPlay.CustNo != _customer.CustNo)
                     {
-                        throw new ApplicationException(String.Format("Mismatching CustNo"));
+                        throw new ApplicationException("Mismatching CustNo");
                     }
 
                     if (thisPlay.IsComplete)
@@ -1044,8 +1044,8 @@ namespace Casino.Poker.Domain.Services
                 {
                     if (hint[j] == i) { isHold = true; break; }
                 }
-                if (isHold) System.Console.Write(String.Format("^^  "));
-                else System.Console.Write(String.Format("    "));
+                if (isHold) System.Console.Write("^^  ");
+                else System.Console.Write("    ");
             }
             System.Console.WriteLine(" " + msg);
         }
