@@ -309,10 +309,9 @@ namespace Casino.Poker.Domain.Services
                 DoCollect(ref clientGameState, ref serverGameState);
             }
 
-            if (ClipWinnings && serverGameState.PlayState.TotalWon + serverGameState.PlayState.Won > 250.00M)
+            if (ClipWinnings && serverGameState.PlayState.TotalWon + serverGameState.PlayState.Won > MAX_WIN)
             {
-                decimal withPremium = 250.00M - serverGameState.PlayState.TotalWon;
-                serverGameState.PlayState.Won = withPremium;
+                serverGameState.PlayState.Won = MAX_WIN - serverGameState.PlayState.TotalWon;
             }
 
             // Update total win

@@ -234,7 +234,7 @@ namespace Casino.Poker.Domain.Services
 				{
 				return false;
 				}
-			return (totalWin >= 200m);
+			return (totalWin >= MAX_WIN);
 			}
 
 		
@@ -275,8 +275,7 @@ namespace Casino.Poker.Domain.Services
 				{
 				if(serverGameState.PlayState.TotalWon + serverGameState.PlayState.Won > MAX_WIN)
 					{
-					decimal excessWin = MAX_WIN - serverGameState.PlayState.TotalWon;
-					serverGameState.PlayState.Won = excessWin;
+					serverGameState.PlayState.Won = MAX_WIN - serverGameState.PlayState.TotalWon;
 					}
 				}
 
