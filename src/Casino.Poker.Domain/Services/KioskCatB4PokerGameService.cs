@@ -378,7 +378,7 @@ namespace Casino.Poker.Domain.Services
 
 			int loopCount = 0;
 			bool done = false;
-			int startCode = (int)clientGameState.PlayState.StartCode;
+			int startCode = clientGameState.PlayState.StartCode;
 			while(done == false)
 				{
 				loopCount += 1;
@@ -439,7 +439,7 @@ namespace Casino.Poker.Domain.Services
 
 			int loopCount = 0;
 			bool done = false;
-			int startCode = (int)clientGameState.PlayState.StartCode;
+			int startCode = clientGameState.PlayState.StartCode;
 			while(done == false)
 				{
 				loopCount += 1;
