@@ -62,25 +62,25 @@ namespace Casino.Poker.Domain.Services
 
 		private GameResponse ProcessIni(string payload)
 			{
-			GameMessage outIni = Casino.Domain.Helpers.XmlHelper.DeserializeObject<GameMessage>(payload);
-			_customer = _casinoGameDal.GetCustomer(outIni.Customer.CustNo);
+			GameMessage inIni = Casino.Domain.Helpers.XmlHelper.DeserializeObject<GameMessage>(payload);
+			_customer = _casinoGameDal.GetCustomer(inIni.Customer.CustNo);
 			if(_customer == null)
 				{
 				throw new System.ApplicationException("Unknown customer");
 				}
 
-			GameMessage inIni = new GameMessage();
-			inIni.GameConfig = new GameConfig();
-			inIni.GameConfig.LineStakes = "0.025|0.050|0.100";
-			inIni.Customer = _customer;
+			GameMessage outIni = new GameMessage();
+			outIni.GameConfig = new GameConfig();
+			outIni.GameConfig.LineStakes = "0.025|0.050|0.100";
+			outIni.Customer = _customer;
 
 			Casino.Domain.Entities.Play lastPlay = _casinoGameDal.GetLastPlay(_customer.CustNo, _appPid);
 			GameState gameState;
 			if(lastPlay == null)
 				{
-				inIni.GameState = new GameState();
-				inIni.GameState.PlayState = new PlayState();
-				inIni.GameState.PlayState.BaseGame = new BaseGameModel();
+				outIni.GameState = new GameState();
+				outIni.GameState.PlayState = new PlayState();
+				outIni.GameState.PlayState.BaseGame = new BaseGameModel();
 				}
 			else
 				{
@@ -89,51 +89,51 @@ namespace Casino.Poker.Domain.Services
 					throw new System.Exception("GameState Not Found");
 					}
 				gameState = Casino.Domain.Helpers.XmlHelper.DeserializeObject<GameState>(lastPlay.GameState);		
-				inIni.GameState = gameState;
+				outIni.GameState = gameState;
 				}
 
 			GameResponse gameResponse = new GameResponse();
 			gameResponse.Action = "ini";
-			gameResponse.Payload = Casino.Domain.Helpers.XmlHelper.SerializeObject<GameMessage>(inIni);
+			gameResponse.Payload = Casino.Domain.Helpers.XmlHelper.SerializeObject<GameMessage>(outIni);
 			return gameResponse;
 			}
 
 
 		private GameResponse ProcessPlay(string payload)
 			{
-			GameMessage inGameMessage = null;
+			GameMessage outGameMessage = null;
 
-			GameMessage outGameMessage = Casino.Domain.Helpers.XmlHelper.DeserializeObject<GameMessage>(payload);
-			_customer = _casinoGameDal.GetCustomer(outGameMessage.Customer.CustNo);
+			GameMessage inGameMessage = Casino.Domain.Helpers.XmlHelper.DeserializeObject<GameMessage>(payload);
+			_customer = _casinoGameDal.GetCustomer(inGameMessage.Customer.CustNo);
 			if(_customer == null)
 				{
 				throw new System.ApplicationException("Unknown customer");
 				}
 
-			GameState inGameState = null;
-			GameState outGameState = outGameMessage.GameState;
+			GameState outGameState = null;
+			GameState inGameState = inGameMessage.GameState;
 			
-			if(outGameState != null)
+			if(inGameState != null)
 				{
-				if(outGameState.PlayState == null)
+				if(inGameState.PlayState == null)
 					{
 					throw new System.Exception("PlayState Not Found");
 					}
 				Casino.Domain.Entities.Play p = _casinoGameDal.GetLastPlay(_customer.CustNo, _appPid);
 				if(p != null)
 					{
-					inGameState = Casino.Domain.Helpers.XmlHelper.DeserializeObject<GameState>(p.GameState);		
+					outGameState = Casino.Domain.Helpers.XmlHelper.DeserializeObject<GameState>(p.GameState);		
 					}
 
-				if(outGameState.PlayState.PlayId != 0)
+				if(inGameState.PlayState.PlayId != 0)
 					{
 					if(p == null)
 						{
-						throw new System.ApplicationException(string.Format("Play {0} not found", outGameState.PlayState.PlayId));
+						throw new System.ApplicationException(string.Format("Play {0} not found", inGameState.PlayState.PlayId));
 						}
-					if(p.PlayId != outGameState.PlayState.PlayId)
+					if(p.PlayId != inGameState.PlayState.PlayId)
 						{
-						throw new System.ApplicationException(string.Format("Play {0} is not the last play", outGameState.PlayState.PlayId));
+						throw new System.ApplicationException(string.Format("Play {0} is not the last play", inGameState.PlayState.PlayId));
 						}
 					if(p.CustNo != _customer.CustNo)
 						{
@@ -141,14 +141,14 @@ namespace Casino.Poker.Domain.Services
 						}
 					if(p.IsComplete != false)
 						{
-						throw new System.ApplicationException(string.Format("Play {0} is already over", outGameState.PlayState.PlayId));
+						throw new System.ApplicationException(string.Format("Play {0} is already over", inGameState.PlayState.PlayId));
 						}
 
-					inGameState.PlayState.Stake = outGameState.PlayState.Stake;
-					inGameState.PlayState.StakePerLine = outGameState.PlayState.StakePerLine;
-					inGameState.PlayState.Paylines = outGameState.PlayState.Paylines;
-					inGameState.PlayState.Staked = outGameState.PlayState.Stake;
-					DoPlay(ref outGameState, ref inGameState);			
+					outGameState.PlayState.Stake = inGameState.PlayState.Stake;
+					outGameState.PlayState.StakePerLine = inGameState.PlayState.StakePerLine;
+					outGameState.PlayState.Paylines = inGameState.PlayState.Paylines;
+					outGameState.PlayState.Staked = inGameState.PlayState.Stake;
+					DoPlay(ref inGameState, ref outGameState);			
 					}
 				else
 					{
@@ -159,38 +159,38 @@ namespace Casino.Poker.Domain.Services
 					p.IsComplete = false;
 					p.State = "Start";
 					_casinoGameDal.NewPlay(_customer, p);
-					if(outGameState.PlayState.Action == "SpinReels")
+					if(inGameState.PlayState.Action == "SpinReels")
 						{
-						if(inGameState == null)
+						if(outGameState == null)
 							{
-							inGameState = new GameState();
-							inGameState.CompState = new CompState();
+							outGameState = new GameState();
+							outGameState.CompState = new CompState();
 							}
-						inGameState.PlayState = new PlayState();
-						inGameState.PlayState.StartCode = outGameState.PlayState.StartCode;
+						outGameState.PlayState = new PlayState();
+						outGameState.PlayState.StartCode = inGameState.PlayState.StartCode;
 
-						inGameState.PlayState.PlayId = p.PlayId;	
-						if(inGameState.GambleDraws == null || inGameState.GambleDraws.Count == 0)
+						outGameState.PlayState.PlayId = p.PlayId;	
+						if(outGameState.GambleDraws == null || outGameState.GambleDraws.Count == 0)
 							{
-							inGameState.GambleDraws = new List<Draw>();
-							inGameState.GambleDraws.Add(new Draw(2, 1));
-							inGameState.GambleDraws.Add(new Draw(3, 1));
+							outGameState.GambleDraws = new List<Draw>();
+							outGameState.GambleDraws.Add(new Draw(2, 1));
+							outGameState.GambleDraws.Add(new Draw(3, 1));
 							}
 
-						DoPlay(ref outGameState, ref inGameState);			
+						DoPlay(ref inGameState, ref outGameState);			
 						}
 					else
 						{
-						throw new System.ApplicationException(string.Format("Invalid Action {0}", outGameState.PlayState.Action));
+						throw new System.ApplicationException(string.Format("Invalid Action {0}", inGameState.PlayState.Action));
 						}
 					}
 
-				if(_customer.Balance< inGameState.PlayState.Staked)
+				if(_customer.Balance< outGameState.PlayState.Staked)
 					{
 					throw new System.ApplicationException("Not enough funds");
 					}
 
-				if(inGameState.PlayState.IsComplete)
+				if(outGameState.PlayState.IsComplete)
 					{
 					p.State = "Complete";
 					p.IsComplete = true;
@@ -200,16 +200,16 @@ namespace Casino.Poker.Domain.Services
 				pact.PlayId = p.PlayId;
 				pact.CustNo = p.CustNo;
 				pact.AppNo = p.AppNo;
-				pact.Vtp = inGameState.PlayState.Staked;
-				pact.Vtw = inGameState.PlayState.Won;
-				pact.Data = Casino.Domain.Helpers.XmlHelper.SerializeObject<GameState>(inGameState);
+				pact.Vtp = outGameState.PlayState.Staked;
+				pact.Vtw = outGameState.PlayState.Won;
+				pact.Data = Casino.Domain.Helpers.XmlHelper.SerializeObject<GameState>(outGameState);
 				_casinoGameDal.InsertPact(pact);
 				p.PactId = pact.PactId;
 
 				p.GameState = pact.Data;
 				_casinoGameDal.UpdatePlay(p);
 
-				_casinoGameDal.UpdateBalance(_customer, p, inGameState.PlayState.Staked, inGameState.PlayState.Paid);
+				_casinoGameDal.UpdateBalance(_customer, p, outGameState.PlayState.Staked, outGameState.PlayState.Paid);
 				
 				if(p.IsComplete)
 					{
@@ -218,13 +218,13 @@ namespace Casino.Poker.Domain.Services
 				}
 
 			//The Response
-			inGameMessage = new GameMessage();
-			inGameMessage.Customer = _customer;
-			inGameMessage.GameState = inGameState;
+			outGameMessage = new GameMessage();
+			outGameMessage.Customer = _customer;
+			outGameMessage.GameState = outGameState;
 		
 			GameResponse gameResponse = new GameResponse();
 			gameResponse.Action = "play";
-			gameResponse.Payload = Casino.Domain.Helpers.XmlHelper.SerializeObject<GameMessage>(inGameMessage);
+			gameResponse.Payload = Casino.Domain.Helpers.XmlHelper.SerializeObject<GameMessage>(outGameMessage);
 			return gameResponse;
 			}
 
