@@ -630,9 +630,9 @@ namespace Casino.Poker.Domain.Services
 			Card[] sortedByRank = SortByRank(cards);
 			Card[] sortedBySuit = SortBySuit(cards);
 				
-			int[] hint = this.Straight(sortedByRank);
+			int[] straight = this.Straight(sortedByRank);
 			int[] flush = this.Flush(sortedBySuit);
-			if(hint != null && flush != null) //Straight and Flush
+			if(straight != null && flush != null) //Straight and Flush
 				{
 				if(sortedByRank[0].Rank == 10) //Royal
 					{
@@ -672,10 +672,10 @@ namespace Casino.Poker.Domain.Services
 				return handWin;
 				}
 
-			if(hint != null)
+			if(straight != null)
 				{
 				handWin.HandType = HandType.Straight;
-				handWin.Hints = hint;
+				handWin.Hints = straight;
 				return handWin;
 				}
 	
@@ -704,20 +704,20 @@ namespace Casino.Poker.Domain.Services
 				}
 			
 
-			int[] removeHint;
-			if((removeHint = this.OneFromRoyalFlush(cards)) != null)
+			int[] oneFromRoyalFlush;
+			if((oneFromRoyalFlush = this.OneFromRoyalFlush(cards)) != null)
 				{
 				handWin.HandType = HandType.OneFromRoyalFlush;
-				handWin.Hints = removeHint;
+				handWin.Hints = oneFromRoyalFlush;
 				return handWin;
 				}
 
-			int[] hint4 = this.Straight4(sortedByRank);
+			int[] straight4 = this.Straight4(sortedByRank);
 			int[] flush4 = this.Flush4(sortedBySuit);
-			if(hint4 != null) //One from inside straight
+			if(straight4 != null) //One from inside straight
 				{
 				handWin.HandType = HandType.OneFromInsideStraight;
-				handWin.Hints = hint4;
+				handWin.Hints = straight4;
 				return handWin;
 				}
 			else if(flush4 != null) //One from flush
@@ -737,7 +737,7 @@ namespace Casino.Poker.Domain.Services
 			{
 			for(int i = 4; i >= 4; i--)
 				{
-				int[] temp = new int[5];
+				int[] hint = new int[5];
 				int count = 0;
 				for(int j = 0; j < 5; j++)
 					{
@@ -749,12 +749,12 @@ namespace Casino.Poker.Domain.Services
 					else
 						{
 						count++;
-						temp[j] = hand[x].Reel;
+						hint[j] = hand[x].Reel;
 						}
 					}
 				if(count == 5)
 					{
-					return temp;
+					return hint;
 					}
 				}
 			// ace low: 2 3 4 5 A
@@ -769,7 +769,7 @@ namespace Casino.Poker.Domain.Services
 			{
 			for(int i = 4; i >= 3; i--)
 				{
-				int[] temp = new int[4];
+				int[] hint = new int[4];
 				int count = 0;
 				for(int j = 0; j < 4; j++)
 					{
@@ -781,13 +781,13 @@ namespace Casino.Poker.Domain.Services
 					else
 						{
 						count++;
-						temp[j] = hand[x].Reel;
+						hint[j] = hand[x].Reel;
 						}
 					}
 			
 				if(count == 4)
 					{
-					return temp;
+					return hint;
 					}
 				}
 			return null;
@@ -797,7 +797,7 @@ namespace Casino.Poker.Domain.Services
 			{
 			for(int i = 4; i >= 2; i--)
 				{
-				int[] temp = new int[3];
+				int[] hint = new int[3];
 				int count = 0;
 				for(int j = 0; j < 3; j++)
 					{
@@ -809,13 +809,13 @@ namespace Casino.Poker.Domain.Services
 					else
 						{
 						count++;
-						temp[j] = hand[x].Reel;
+						hint[j] = hand[x].Reel;
 						}
 					}
 			
 				if(count == 3)
 					{
-					return temp;
+					return hint;
 					}
 				}
 			return null;
@@ -828,7 +828,7 @@ namespace Casino.Poker.Domain.Services
 			{
 			for(int i = 4; i >= 4; i--)
 				{
-				int[] temp = new int[5];
+				int[] hint = new int[5];
 				int count = 0;
 				for(int j = 0; j < 5; j++)
 					{
@@ -840,13 +840,13 @@ namespace Casino.Poker.Domain.Services
 					else
 						{
 						count++;
-						temp[j] = hand[x].Reel;
+						hint[j] = hand[x].Reel;
 						}
 					}
 			
 				if(count == 5)
 					{
-					return temp;
+					return hint;
 					}
 				}
 			return null;
@@ -857,7 +857,7 @@ namespace Casino.Poker.Domain.Services
 			{
 			for(int i = 4; i >= 3; i--)
 				{
-				int[] temp = new int[4];
+				int[] hint = new int[4];
 				int count = 0;
 				for(int j = 0; j < 4; j++)
 					{
@@ -869,13 +869,13 @@ namespace Casino.Poker.Domain.Services
 					else
 						{
 						count++;
-						temp[j] = hand[x].Reel;
+						hint[j] = hand[x].Reel;
 						}
 					}
 			
 				if(count == 4)
 					{
-					return temp;
+					return hint;
 					}
 				}
 			return null;
@@ -885,7 +885,7 @@ namespace Casino.Poker.Domain.Services
 			{
 			for(int i = 4; i >= 2; i--)
 				{
-				int[] temp = new int[3];
+				int[] hint = new int[3];
 				int count = 0;
 				for(int j = 0; j < 3; j++)
 					{
@@ -897,13 +897,13 @@ namespace Casino.Poker.Domain.Services
 					else
 						{
 						count++;
-						temp[j] = hand[x].Reel;
+						hint[j] = hand[x].Reel;
 						}
 					}
 			
 				if(count == 3)
 					{
-					return temp;
+					return hint;
 					}
 				}
 			return null;
@@ -913,7 +913,7 @@ namespace Casino.Poker.Domain.Services
 			{
 			for(int i = 4; i >= 3; i--)
 				{
-				int[] temp = new int[4];
+				int[] hint = new int[4];
 				int count = 0;
 				for(int j = 0; j < 4; j++)
 					{
@@ -924,14 +924,14 @@ namespace Casino.Poker.Domain.Services
 						}
 					else
 						{
-						temp[j] = hand[x].Reel;
+						hint[j] = hand[x].Reel;
 						count++;
 						}
 					}
 			
 				if(count == 4)
 					{
-					return temp;
+					return hint;
 					}
 				}
 			return null;
@@ -941,7 +941,7 @@ namespace Casino.Poker.Domain.Services
 			{
 			for(int i = 4; i >= 2; i--)
 				{
-				int[] temp = new int[3];
+				int[] hint = new int[3];
 				int count = 0;
 				for(int j = 0; j < 3; j++)
 					{
@@ -952,14 +952,14 @@ namespace Casino.Poker.Domain.Services
 						}
 					else
 						{
-						temp[j] = hand[x].Reel;
+						hint[j] = hand[x].Reel;
 						count++;
 						}
 					}
 			
 				if(count == 3)
 					{
-					return temp;
+					return hint;
 					}
 				}
 
