@@ -55,23 +55,23 @@ namespace Casino.Poker.Domain.Services
         GameResponse ProcessIni(string payload)
         {
             // client request
-            GameMessage m = XmlHelper.DeserializeObject<GameMessage>(payload);
+            GameMessage clientMessage = XmlHelper.DeserializeObject<GameMessage>(payload);
             // customer
-            _customer = _customerRepository.GetCustomer(m.Customer.CustNo);
+            _customer = _customerRepository.GetCustomer(clientMessage.Customer.CustNo);
             if (_customer == null)
                 throw new ApplicationException("Unknown customer");
             // reply
-            GameMessage r = new GameMessage();
-            r.GameConfig = new GameConfig();
-            r.GameConfig.LineStakes = "0.025|0.050";
-            r.Customer = _customer;
+            GameMessage reply = new GameMessage();
+            reply.GameConfig = new GameConfig();
+            reply.GameConfig.LineStakes = "0.025|0.050";
+            reply.Customer = _customer;
             // last play
             Play lastPlay = _playRepository.GetLastPlay(_customer.CustNo, _appPid);
             if (lastPlay == null)
             {
-                r.GameState = new GameState();
-                r.GameState.PlayState = new PlayState();
-                r.GameState.PlayState.BaseGame = new BaseGameModel();
+                reply.GameState = new GameState();
+                reply.GameState.PlayState = new PlayState();
+                reply.GameState.PlayState.BaseGame = new BaseGameModel();
             }
             else
             {
@@ -79,27 +79,27 @@ namespace Casino.Poker.Domain.Services
                     throw new Exception("GameState Not Found");
                 // restore the stored state
                 GameState gameState = XmlHelper.DeserializeObject<GameState>(lastPlay.GameState);
-                r.GameState = gameState;
+                reply.GameState = gameState;
             }
             //
             GameResponse response = new GameResponse();
             response.Action = "ini";
-            response.Payload = XmlHelper.SerializeObject<GameMessage>(r);
+            response.Payload = XmlHelper.SerializeObject<GameMessage>(reply);
             //
             return response;
         }
         GameResponse ProcessPlay(string payload)
         {
-            GameMessage r = null;
+            GameMessage reply = null;
             // client request
-            GameMessage m = XmlHelper.DeserializeObject<GameMessage>(payload);
+            GameMessage clientMessage = XmlHelper.DeserializeObject<GameMessage>(payload);
             // customer
-            _customer = _customerRepository.GetCustomer(m.Customer.CustNo);
+            _customer = _customerRepository.GetCustomer(clientMessage.Customer.CustNo);
             if (_customer == null)
                 throw new ApplicationException("Unknown customer");
             // server play
             GameState serverGameState = null;
-            GameState clientGameState = m.GameState;
+            GameState clientGameState = clientMessage.GameState;
             if (clientGameState != null)
             {
                 if (clientGameState.PlayState == null)
@@ -211,13 +211,13 @@ namespace Casino.Poker.Domain.Services
                 _customerRepository.SaveChanges();
             }
             //
-            r = new GameMessage();
-            r.Customer = _customer;
-            r.GameState = serverGameState;
+            reply = new GameMessage();
+            reply.Customer = _customer;
+            reply.GameState = serverGameState;
             //
             GameResponse response = new GameResponse();
             response.Action = "play";
-            response.Payload = XmlHelper.SerializeObject<GameMessage>(r);
+            response.Payload = XmlHelper.SerializeObject<GameMessage>(reply);
             //
             return response;
         }
@@ -659,17 +659,17 @@ namespace Casino.Poker.Domain.Services
         int[] Straight(Card[] hand)
         {
             // end of straight
-            for (int a = 4; a >= 4; a--)
+            for (int i = 4; i >= 4; i--)
             {
                 int[] hint = new int[5];
                 int run = 0;
-                for (int b = 0; b < 5; b++)
+                for (int j = 0; j < 5; j++)
                 {
-                    int c = a - b;
-                    if (hand[c].Rank != hand[a].Rank - b)
+                    int k = i - j;
+                    if (hand[k].Rank != hand[i].Rank - j)
                         break;
                     run += 1;
-                    hint[b] = hand[c].Reel;
+                    hint[j] = hand[k].Reel;
                 }
                 if (run == 5)
                     return hint;
@@ -721,17 +721,17 @@ namespace Casino.Poker.Domain.Services
         }
         int[] Flush(Card[] hand)
         {
-            for (int a = 4; a >= 4; a--)
+            for (int i = 4; i >= 4; i--)
             {
                 int[] flushHint = new int[5];
                 int run = 0;
-                for (int i5 = 0; i5 < 5; i5++)
+                for (int j = 0; j < 5; j++)
                 {
-                    int d = a - i5;
-                    if (hand[d].Suit != hand[a].Suit)
+                    int k = i - j;
+                    if (hand[k].Suit != hand[i].Suit)
                         break;
                     run += 1;
-                    flushHint[i5] = hand[d].Reel;
+                    flushHint[j] = hand[k].Reel;
                 }
                 if (run == 5)
                     return flushHint;
@@ -926,11 +926,11 @@ namespace Casino.Poker.Domain.Services
         }
         int FindCardInHand(Card[] hand, int rank, int suit)
         {
-            for (int a = 0; a < 5; a++)
+            for (int i = 0; i < 5; i++)
             {
-                if (hand[a].Suit == suit &&
-                    hand[a].Rank == rank)
-                    return a;
+                if (hand[i].Suit == suit &&
+                    hand[i].Rank == rank)
+                    return i;
             }
             return -1;
         }
@@ -998,8 +998,8 @@ namespace Casino.Poker.Domain.Services
         }
         public void PrintCards(Card[] cards)
         {
-            for (int a = 0; a < cards.Length; a++)
-                Console.Write(String.Format("{0}, ", cards[a].ToString()));
+            for (int i = 0; i < cards.Length; i++)
+                Console.Write(String.Format("{0}, ", cards[i].ToString()));
             Console.WriteLine();
         }
     }
