@@ -733,10 +733,10 @@ namespace Casino.Poker.Domain.Services
                 int count = 0;
                 for (int j = 0; j < 5; j++)
                 {
-                    int someCardIndex = i - j;
-                    if (hand[someCardIndex].Rank != hand[i].Rank - j) break;
+                    int cardIndex = i - j;
+                    if (hand[cardIndex].Rank != hand[i].Rank - j) break;
                     count++;
-                    holds[j] = hand[someCardIndex].Reel;
+                    holds[j] = hand[cardIndex].Reel;
                 }
                 if (count == 5) return holds;
             }
@@ -754,10 +754,10 @@ namespace Casino.Poker.Domain.Services
                 int count = 0;
                 for (int j = 0; j < 4; j++)
                 {
-                    int someCardIndex = i - j;
-                    if (hand[someCardIndex].Rank != hand[i].Rank - j) break;
+                    int cardIndex = i - j;
+                    if (hand[cardIndex].Rank != hand[i].Rank - j) break;
                     count++;
-                    holds[j] = hand[someCardIndex].Reel;
+                    holds[j] = hand[cardIndex].Reel;
                 }
                 if (count == 4) return holds;
             }
@@ -772,10 +772,10 @@ namespace Casino.Poker.Domain.Services
                 int count = 0;
                 for (int j = 0; j < 3; j++)
                 {
-                    int someCardIndex = i - j;
-                    if (hand[someCardIndex].Rank != hand[i].Rank - j) break;
+                    int cardIndex = i - j;
+                    if (hand[cardIndex].Rank != hand[i].Rank - j) break;
                     count++;
-                    holds[j] = hand[someCardIndex].Reel;
+                    holds[j] = hand[cardIndex].Reel;
                 }
                 if (count == 3) return holds;
             }
@@ -790,10 +790,10 @@ namespace Casino.Poker.Domain.Services
                 int count = 0;
                 for (int j = 0; j < 5; j++)
                 {
-                    int someCardIndex = i - j;
-                    if (hand[someCardIndex].Suit != hand[i].Suit) break;
+                    int cardIndex = i - j;
+                    if (hand[cardIndex].Suit != hand[i].Suit) break;
                     count++;
-                    holds[j] = hand[someCardIndex].Reel;
+                    holds[j] = hand[cardIndex].Reel;
                 }
                 if (count == 5) return holds;
             }
@@ -808,10 +808,10 @@ namespace Casino.Poker.Domain.Services
                 int count = 0;
                 for (int j = 0; j < 4; j++)
                 {
-                    int someCardIndex = i - j;
-                    if (hand[someCardIndex].Suit != hand[i].Suit) break;
+                    int cardIndex = i - j;
+                    if (hand[cardIndex].Suit != hand[i].Suit) break;
                     count++;
-                    holds[j] = hand[someCardIndex].Reel;
+                    holds[j] = hand[cardIndex].Reel;
                 }
                 if (count == 4) return holds;
             }
@@ -826,10 +826,10 @@ namespace Casino.Poker.Domain.Services
                 int count = 0;
                 for (int j = 0; j < 3; j++)
                 {
-                    int someCardIndex = i - j;
-                    if (hand[someCardIndex].Suit != hand[i].Suit) break;
+                    int cardIndex = i - j;
+                    if (hand[cardIndex].Suit != hand[i].Suit) break;
                     count++;
-                    holds[j] = hand[someCardIndex].Reel;
+                    holds[j] = hand[cardIndex].Reel;
                 }
                 if (count == 3) return holds;
             }
@@ -844,10 +844,10 @@ namespace Casino.Poker.Domain.Services
                 int count = 0;
                 for (int j = 0; j < 4; j++)
                 {
-                    int someCardIndex = i - j;
-                    if (hand[someCardIndex].Rank != hand[i].Rank) break;
+                    int cardIndex = i - j;
+                    if (hand[cardIndex].Rank != hand[i].Rank) break;
                     count++;
-                    holds[j] = hand[someCardIndex].Reel;
+                    holds[j] = hand[cardIndex].Reel;
                 }
                 if (count == 4) return holds;
             }
@@ -862,10 +862,10 @@ namespace Casino.Poker.Domain.Services
                 int count = 0;
                 for (int j = 0; j < 3; j++)
                 {
-                    int someCardIndex = i - j;
-                    if (hand[someCardIndex].Rank != hand[i].Rank) break;
+                    int cardIndex = i - j;
+                    if (hand[cardIndex].Rank != hand[i].Rank) break;
                     count++;
-                    holds[j] = hand[someCardIndex].Reel;
+                    holds[j] = hand[cardIndex].Reel;
                 }
                 if (count == 3) return holds;
             }
@@ -1006,8 +1006,7 @@ namespace Casino.Poker.Domain.Services
                     int reel = FindCardInHand(hand, rank, suit);
                     if (reel >= 0)
                     {
-                        Card tmp = new Card(hand[reel]);
-                        cards[index] = tmp;
+                        cards[index] = new Card(hand[reel]);
                         if (++index >= 5) return cards;
                     }
                 }
@@ -1026,8 +1025,7 @@ namespace Casino.Poker.Domain.Services
                     int reel = FindCardInHand(hand, rank, suit);
                     if (reel >= 0)
                     {
-                        Card tmp = new Card(hand[reel]);
-                        cards[index] = tmp;
+                        cards[index] = new Card(hand[reel]);
                         if (++index >= 5) return cards;
                     }
                 }
