@@ -717,17 +717,17 @@ namespace Casino.JacksOrBetter.Kiosk
             decimal prizeDrop_won_excluding_spins = 0.0m;
 
             int number_of_w2_plays = 0;
-            int number_of_w2_plays_plays = 0;
+            int number_of_w2_spins_plays = 0;
             decimal superDrop_won = 0.0m;
             decimal superDrop_won_excluding_spins = 0.0m;
 
             int number_of_w3_plays = 0;
-            int number_of_w3_plays_plays = 0;
+            int number_of_w3_spins_plays = 0;
             decimal megaDrop_won = 0.0m;
             decimal megaDrop_won_excluding_spins = 0.0m;
 
             int number_of_w4_plays = 0;
-            int number_of_w4_plays_plays = 0;
+            int number_of_w4_spins_plays = 0;
             decimal ultimateDrop_won = 0.0m;
             decimal ultimateDrop_won_excluding_spins = 0.0m;
 
@@ -751,7 +751,7 @@ namespace Casino.JacksOrBetter.Kiosk
             decimal[] jack_levels = { -5.00m, -6.50m, -8.00m, -10.00m, -1000000 };
             int[] jack_counts = new int[jack_levels.Length];
 
-            Random sigmundFreud = new Random();
+            Random random = new Random();
 
             Console.WriteLine("Run Starting");
             GameState lastGameState = new GameState();
@@ -778,9 +778,9 @@ namespace Casino.JacksOrBetter.Kiosk
                     newGameState.PlayState = new PlayState();
                     lastGameState.PlayState.Action = "SpinReels";
 
-                    int d = sigmundFreud.Next(3);
+                    int stakeChoice = random.Next(3);
 
-                    switch (d)
+                    switch (stakeChoice)
                     {
                         case 0:
                             lastGameState.PlayState.Stake = 0.25m;
@@ -863,7 +863,7 @@ namespace Casino.JacksOrBetter.Kiosk
                 Console.WriteLine($"  Total Win (excl initial win)  : {superDrop_won:F6}");
                 Console.WriteLine($"  Rtp (excl initial win)        : {superDrop_won * 100.0m / staked:F6}");
                 Console.WriteLine($"  Avg Win                       : {SafeDivide(superDrop_won, number_of_w2_plays):F6}");
-                Console.WriteLine($"  Total SuperDrop Spins         : {number_of_w2_plays_plays}");
+                Console.WriteLine($"  Total SuperDrop Spins         : {number_of_w2_spins_plays}");
                 Console.WriteLine($"  Total Win (incl initial win)  : {superDrop_won + superDrop_won_excluding_spins:F6}");
                 Console.WriteLine($"  Avg Win (incl initial win)    : {SafeDivide(superDrop_won + superDrop_won_excluding_spins, number_of_w2_plays):F6}");
                 Console.WriteLine($"  Freq                          : {SafeDivide(plays, number_of_w2_plays):F6}");
@@ -874,7 +874,7 @@ namespace Casino.JacksOrBetter.Kiosk
                 Console.WriteLine($"  Total Win (excl initial win)  : {megaDrop_won:F6}");
                 Console.WriteLine($"  Rtp (excl initial win)        : {megaDrop_won * 100.0m / staked:F6}");
                 Console.WriteLine($"  Avg Win                       : {SafeDivide(megaDrop_won, number_of_w3_plays):F6}");
-                Console.WriteLine($"  Total MegaDrop Spins          : {number_of_w3_plays_plays}");
+                Console.WriteLine($"  Total MegaDrop Spins          : {number_of_w3_spins_plays}");
                 Console.WriteLine($"  Total Win (incl initial win)  : {megaDrop_won + megaDrop_won_excluding_spins:F6}");
                 Console.WriteLine($"  Avg Win (incl initial win)    : {SafeDivide(megaDrop_won + megaDrop_won_excluding_spins, number_of_w3_plays):F6}");
                 Console.WriteLine($"  Freq                          : {SafeDivide(plays, number_of_w3_plays):F6}");
@@ -885,7 +885,7 @@ namespace Casino.JacksOrBetter.Kiosk
                 Console.WriteLine($"  Total Win (excl initial win)  : {ultimateDrop_won:F6}");
                 Console.WriteLine($"  Rtp (excl initial win)        : {ultimateDrop_won * 100.0m / staked:F6}");
                 Console.WriteLine($"  Avg Win                       : {SafeDivide(ultimateDrop_won, number_of_w4_plays):F6}");
-                Console.WriteLine($"  Total UltimateDrop Spins      : {number_of_w4_plays_plays}");
+                Console.WriteLine($"  Total UltimateDrop Spins      : {number_of_w4_spins_plays}");
                 Console.WriteLine($"  Total Win (incl initial win)  : {ultimateDrop_won + ultimateDrop_won_excluding_spins:F6}");
                 Console.WriteLine($"  Avg Win (incl initial win)    : {SafeDivide(ultimateDrop_won + ultimateDrop_won_excluding_spins, number_of_w4_plays):F6}");
                 Console.WriteLine($"  Freq                          : {SafeDivide(plays, number_of_w4_plays):F6}");
@@ -919,14 +919,14 @@ namespace Casino.JacksOrBetter.Kiosk
             Console.WriteLine("Run Complete");
         }
 
-        private decimal SafeDivide(decimal divdend, decimal divisor)
+        private decimal SafeDivide(decimal dividend, decimal divisor)
         {
             if (divisor == 0.0m)
             {
                 return 0.0m;
             }
 
-            return divdend / divisor;
+            return dividend / divisor;
         }
 
         private void buttonAddCredit_Click(object sender, EventArgs e)
