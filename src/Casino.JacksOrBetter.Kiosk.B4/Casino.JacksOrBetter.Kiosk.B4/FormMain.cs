@@ -845,7 +845,7 @@ namespace Casino.JacksOrBetter.Kiosk
                 Console.WriteLine($"  Win Freq                      : {SafeDivide(plays, win_plays):F6}");
                 Console.WriteLine($"  Target Rtp                    : {target_rtp:F6}");
                 Console.WriteLine($"  Actual Rtp                    : {won * 100.0m / staked:F6}");
-                Console.WriteLine($"  Standard Deviation            : {Math.Sqrt((double)(double)won / (win_plays - 1)):F6}");
+                Console.WriteLine($"  Standard Deviation            : {Math.Sqrt((double)won / (win_plays - 1)):F6}");
 
                 Console.WriteLine("PrizeDrop Bonus");
                 Console.WriteLine($"  Number Of Bonuses             : {number_of_w1_plays}");
