@@ -119,27 +119,27 @@ namespace Casino.Poker.Domain.Services
 					{
 					throw new System.Exception("PlayState Not Found");
 					}
-				Casino.Domain.Entities.Play p = _casinoGameDal.GetLastPlay(_customer.CustNo, _appPid);
-				if(p != null)
+				Casino.Domain.Entities.Play play = _casinoGameDal.GetLastPlay(_customer.CustNo, _appPid);
+				if(play != null)
 					{
-					outGameState = Casino.Domain.Helpers.XmlHelper.DeserializeObject<GameState>(p.GameState);		
+					outGameState = Casino.Domain.Helpers.XmlHelper.DeserializeObject<GameState>(play.GameState);		
 					}
 
 				if(inGameState.PlayState.PlayId != 0)
 					{
-					if(p == null)
+					if(play == null)
 						{
 						throw new System.ApplicationException(string.Format("Play {0} not found", inGameState.PlayState.PlayId));
 						}
-					if(p.PlayId != inGameState.PlayState.PlayId)
+					if(play.PlayId != inGameState.PlayState.PlayId)
 						{
 						throw new System.ApplicationException(string.Format("Play {0} is not the last play", inGameState.PlayState.PlayId));
 						}
-					if(p.CustNo != _customer.CustNo)
+					if(play.CustNo != _customer.CustNo)
 						{
 						throw new System.ApplicationException("Mismatching CustNo");
 						}
-					if(p.IsComplete != false)
+					if(play.IsComplete != false)
 						{
 						throw new System.ApplicationException(string.Format("Play {0} is already over", inGameState.PlayState.PlayId));
 						}
@@ -152,13 +152,13 @@ namespace Casino.Poker.Domain.Services
 					}
 				else
 					{
-					p = new Casino.Domain.Entities.Play();
-					p.CustNo = _customer.CustNo;
-					p.AppNo = _appPid;
-					p.WhenStartedUtc = DateTime.UtcNow;
-					p.IsComplete = false;
-					p.State = "Start";
-					_casinoGameDal.NewPlay(_customer, p);
+					play = new Casino.Domain.Entities.Play();
+					play.CustNo = _customer.CustNo;
+					play.AppNo = _appPid;
+					play.WhenStartedUtc = DateTime.UtcNow;
+					play.IsComplete = false;
+					play.State = "Start";
+					_casinoGameDal.NewPlay(_customer, play);
 					if(inGameState.PlayState.Action == "SpinReels")
 						{
 						if(outGameState == null)
@@ -169,7 +169,7 @@ namespace Casino.Poker.Domain.Services
 						outGameState.PlayState = new PlayState();
 						outGameState.PlayState.StartCode = inGameState.PlayState.StartCode;
 
-						outGameState.PlayState.PlayId = p.PlayId;	
+						outGameState.PlayState.PlayId = play.PlayId;	
 						if(outGameState.GambleDraws == null || outGameState.GambleDraws.Count == 0)
 							{
 							outGameState.GambleDraws = new List<Draw>();
@@ -192,28 +192,28 @@ namespace Casino.Poker.Domain.Services
 
 				if(outGameState.PlayState.IsComplete)
 					{
-					p.State = "Complete";
-					p.IsComplete = true;
+					play.State = "Complete";
+					play.IsComplete = true;
 					}
 
 				Casino.Domain.Entities.Pact pact = new Casino.Domain.Entities.Pact();
-				pact.PlayId = p.PlayId;
-				pact.CustNo = p.CustNo;
-				pact.AppNo = p.AppNo;
+				pact.PlayId = play.PlayId;
+				pact.CustNo = play.CustNo;
+				pact.AppNo = play.AppNo;
 				pact.Vtp = outGameState.PlayState.Staked;
 				pact.Vtw = outGameState.PlayState.Won;
 				pact.Data = Casino.Domain.Helpers.XmlHelper.SerializeObject<GameState>(outGameState);
 				_casinoGameDal.InsertPact(pact);
-				p.PactId = pact.PactId;
+				play.PactId = pact.PactId;
 
-				p.GameState = pact.Data;
-				_casinoGameDal.UpdatePlay(p);
+				play.GameState = pact.Data;
+				_casinoGameDal.UpdatePlay(play);
 
-				_casinoGameDal.UpdateBalance(_customer, p, outGameState.PlayState.Staked, outGameState.PlayState.Paid);
+				_casinoGameDal.UpdateBalance(_customer, play, outGameState.PlayState.Staked, outGameState.PlayState.Paid);
 				
-				if(p.IsComplete)
+				if(play.IsComplete)
 					{
-					_casinoGameDal.EndPlay(p);
+					_casinoGameDal.EndPlay(play);
 					}
 				}
 
